@@ -248,7 +248,7 @@ namespace ExportAperion
 
             try
             {
-                var test = new UriBuilder(uribldr.Scheme, uribldr.Host);
+                var test = new UriBuilder(uribldr.Scheme, uribldr.Host, uribldr.Port);
                 Log.Debug("testing connectivity to {uri}", test.Uri);
                 HttpWebRequest req = (HttpWebRequest)(WebRequest.Create(test.Uri.OriginalString));
                 req.Method = WebRequestMethods.Http.Head;
@@ -434,7 +434,7 @@ namespace ExportAperion
                                     linkitem.rsrvTxt1 = pricec1.PriceMethod;
                                     linkitem.price1 = pricec1?.Price;
                                     linkitem.price1Description = string.Format("{0:g0}", pricec1?.DealQty);
-                                    linkitem.rsrvInt1 = Convert.ToInt32(pricec1.DealPrice) * 100;
+                                    linkitem.rsrvInt1 = Convert.ToInt32(pricec1.DealPrice * 100);
                                     linkitem.rsrvInt2 = aebsat1.LinkCode == null ? (int?)null : (int)aebsat1.LinkCode;
                                     linkitem.rsrvInt3 = Convert.ToInt32(aebsat1.UserData1);
                                     linkitem.rsrvInt4 = Convert.ToInt32(aebsat1.UserData2);
@@ -485,7 +485,6 @@ namespace ExportAperion
                         {
                             json = reader.ReadToEnd();
                             reader.Close();
-                            response.Close();
 
                             sw.Stop();
                             if (response.StatusCode == HttpStatusCode.OK)
