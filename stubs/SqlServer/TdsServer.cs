@@ -66,6 +66,7 @@ namespace SqlServerStub
             {
                 db.Open();
                 SqliteTransaction tx = null;
+                long tranId = 0;
                 try
                 {
                     while (true)
@@ -118,7 +119,8 @@ namespace SqlServerStub
                                 {
                                     tx = db.BeginTransaction();
                                     w.Write(new byte[] { 0xE3, 0x0B, 0x00, 0x08, 0x08 });
-                                    w.Write(Interlocked.Increment(ref transactionId));
+                                    tranId = Interlocked.Increment(ref transactionId);
+                                    w.Write(tranId);
                                     w.Write((byte)0);
                                 }
                                 else
@@ -127,7 +129,7 @@ namespace SqlServerStub
                                     else tx?.Rollback();
                                     tx = null;
                                     w.Write(new byte[] { 0xE3, 0x0B, 0x00, (byte)(request == 7 ? 0x09 : 0x0A), 0x00, 0x08 });
-                                    w.Write(transactionId);
+                                    w.Write(tranId);
                                 }
                                 Done(w, 0, 0, 0);
                                 break;
