@@ -186,14 +186,16 @@ namespace ExportAperion
                     {
                         var pts = db.ProductTag.Where("TagId=@p1", new { p1 = jq.IntData1 });
                         foreach (var pt in pts) upcs.Add(pt.UPC);
-
-                        // delete temp group rows from database
-                        db.Cn.ExecuteScalar("delete from ProductTag where TagId=@p1", new { p1 = jq.IntData1 });
-                        db.Cn.ExecuteScalar("delete from Tag where TagId=@p1", new { p1 = jq.IntData1 });
                     }
 
                     bool success = ProcessJob(jq, upcs, db);
                     if (!success) return processedJobsCount;
+                    if (jq.StringData1 == "TempGroup")
+                    {
+                        // delete temp group rows from database
+                        db.Cn.ExecuteScalar("delete from ProductTag where TagId=@p1", new { p1 = jq.IntData1 });
+                        db.Cn.ExecuteScalar("delete from Tag where TagId=@p1", new { p1 = jq.IntData1 });
+                    }
                     processedJobsCount++;
                 }
             }
@@ -291,7 +293,7 @@ namespace ExportAperion
                 Log.Debug("{0} Type:{1}, StringData1:{2} (JobId={3})", jq.JobType, jq.StringData1, jq.IntData1, jq.RowId);
                 Log.Debug("Batch size: {0}", Store.Esl_AperionBatchSize);
 
-                var batchBase = String.Format("{0:yyyyMMdd-HHmmss}", DateTime.Now);
+                var batchBase = String.Format("{0:yyyyMMdd-HHmmss}-{1}", DateTime.Now, jq.RowId);
                 int batchCount = (int)Math.Ceiling((double)(upcs.Count) / Store.Esl_AperionBatchSize);
                 for (int n = 0; n < batchCount; n++)
                 {
@@ -322,7 +324,7 @@ namespace ExportAperion
                             {
                                 body.items.Add(new AperionItem()
                                 {
-                                    sku = uu,
+                                    sku = item.sku,
                                     IIS_COMMAND = "UNBIND_DELETE_GOODS",
                                 });
                             }
@@ -500,6 +502,7 @@ namespace ExportAperion
                                     // invalid store code ... we won't be able to send to this store.
                                     return false;
                                 }
+                                return false; // the batch was not taken, the job is retried next time
                             }
                         }
                     }

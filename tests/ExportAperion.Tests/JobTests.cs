@@ -96,18 +96,18 @@ namespace ExportAperion.Tests
             Assert.Null(items["23456"]["promoDateTo"]);
             Assert.Equal(75, (int)items["99001"]["rsrvInt1"]); // the coupon's deal price 0.75 in cents
             Assert.Equal("COUPON", (string)items["99002"]["rsrvTxt6"]); // linked on by the first coupon's LinkCode
-            Assert.Equal("UNBIND_DELETE_GOODS", (string)items["0000000034567"]["IIS_COMMAND"]);
+            Assert.Equal("UNBIND_DELETE_GOODS", (string)items["34567"]["IIS_COMMAND"]);
             Assert.Single(Directory.GetFiles(Path.Combine(dir, "archive", $"{DateTime.Today:yyyy-MM-dd}"), "*.json"));
             Assert.StartsWith("OK-4 items sent in 1 batches", Db("select CompletedStatus from JobHistory where RowId=1").Single());
             Assert.Equal(new[] { "5" }, Db("select RowId from JobQueue"));
         }
 
         [Fact]
-        public void Load_job_sends_every_store_upc_in_batches_of_the_batch_size()
+        public void Load_job_sends_every_store_upc_in_batches_of_the_batch_size_each_with_its_own_batchNo()
         {
             store["Esl_AperionBatchSize"] = 2;
-            Assert.Equal(1, CheckforJobs(2));
-            Assert.Equal(3, aperion.Received.Count);
+            Assert.Equal(2, CheckforJobs(2, 3));
+            Assert.Equal(4, aperion.Received.Select(body => (string)body["batchNo"]).Distinct().Count());
             Assert.StartsWith("OK-6 items sent in 3 batches", Db("select CompletedStatus from JobHistory where RowId=2").Single());
         }
 
@@ -121,18 +121,23 @@ namespace ExportAperion.Tests
         }
 
         [Fact]
-        public void Job_stays_queued_while_Aperion_refuses_the_store_or_is_unreachable_and_is_sent_later()
+        public void Job_stays_queued_while_Aperion_refuses_the_store_or_the_batch_or_is_unreachable_and_is_sent_later()
         {
             var url = store["Esl_AperionUrl"];
             var storeCode = store["Esl_AperionStoreCode"];
+            var secret = store["Esl_AperionClientSecret"];
             store["Esl_AperionStoreCode"] = "UNKNOWN";
-            Assert.Equal(0, CheckforJobs(1));
+            Assert.Equal(0, CheckforJobs(3));
             store["Esl_AperionStoreCode"] = storeCode;
+            store["Esl_AperionClientSecret"] = "wrong";
+            Assert.Equal(0, CheckforJobs(3));
+            store["Esl_AperionClientSecret"] = secret;
             store["Esl_AperionUrl"] = $"http://127.0.0.1:{FreePort()}/";
-            Assert.Equal(0, CheckforJobs(1));
-            Assert.Equal(new[] { "1" }, Db("select RowId from JobQueue"));
+            Assert.Equal(0, CheckforJobs(3));
+            Assert.Equal(new[] { "3" }, Db("select RowId from JobQueue"));
             store["Esl_AperionUrl"] = url;
-            Assert.Equal(1, CheckforJobs(1));
+            Assert.Equal(1, CheckforJobs(3));
+            Assert.Equal(4, Items().Count); // the tag's products, kept until they are sent
             Assert.Empty(Db("select RowId from JobQueue"));
         }
 
