@@ -305,21 +305,21 @@ namespace ExportAperion
                         storeCode = Settings.Store.Esl_AperionStoreCode,
                         batchNo = String.Format("{0}-{1:00000}", batchBase, n + 1)
                     };
-                    foreach (var uu in batchUpcs)
+                    foreach (var upc in batchUpcs)
                     {
-                        if (!long.TryParse(uu, out long parsed)) continue;
+                        if (!long.TryParse(upc, out long parsed)) continue;
                         var item = new AperionItem() { sku = string.Format("{0:g0}", parsed) };
                         links.Clear();
                         try
                         {
-                            var prod = db.Product.Get(uu);
+                            var prod = db.Product.Get(upc);
 
                             // Skip products that are not type "0"
                             if (prod != null && prod.ProductType != "0") continue;
 
                             bool deleteProduct = false;
-                            var sset = db.ProductStore.Get(uu, Settings.Shared.StoreNumber);
-                            if (prod == null || !sset.POSValid) deleteProduct = true;
+                            var productStore = db.ProductStore.Get(upc, Settings.Shared.StoreNumber);
+                            if (prod == null || !productStore.POSValid) deleteProduct = true;
                             if (deleteProduct)
                             {
                                 body.items.Add(new AperionItem()
@@ -331,23 +331,23 @@ namespace ExportAperion
                             else
                             {
                                 var brand = db.Brand.Get(prod.BrandId.Value);
-                                var pricen = db.ProductPrice.Get(uu, "N", Settings.Shared.StoreNumber);
+                                var pricen = db.ProductPrice.Get(upc, "N", Settings.Shared.StoreNumber);
 
-                                var pricec = db.ProductPrice.Get(uu, "C", Settings.Shared.StoreNumber);
+                                var pricec = db.ProductPrice.Get(upc, "C", Settings.Shared.StoreNumber);
                                 if (pricec == null)
                                 {
-                                    Log.Warning("skipping upc {upc}: no current price", uu);
+                                    Log.Warning("skipping upc {upc}: no current price", upc);
                                     continue;
                                 }
 
-                                var aebsat = db.Register4680.Get(uu, Settings.Shared.StoreNumber);
-                                var sset1 = db.ProductStore.Get(uu, Settings.Shared.StoreNumber);
+                                var register4680 = db.Register4680.Get(upc, Settings.Shared.StoreNumber);
+                                var sset1 = db.ProductStore.Get(upc, Settings.Shared.StoreNumber);
 
-                                var psign = db.ProductSign.Get(uu);
-                                var psupp = db.SupplierProduct.GetPrimary(uu, Settings.Shared.StoreNumber);
+                                var psign = db.ProductSign.Get(upc);
+                                var psupp = db.SupplierProduct.GetPrimary(upc, Settings.Shared.StoreNumber);
                                 if (psupp == null)
                                 {
-                                    Log.Warning("skipping upc {upc}: no primary supplier assigned", uu);
+                                    Log.Warning("skipping upc {upc}: no primary supplier assigned", upc);
                                     continue;
                                 }
 
@@ -359,7 +359,7 @@ namespace ExportAperion
                                 if (!string.IsNullOrWhiteSpace(psign?.DisplayDescription)) itemName = psign.DisplayDescription;
 
                                 item.itemName = itemName;
-                                item.itemShortName = aebsat?.POSDescription?.Trim();
+                                item.itemShortName = register4680?.POSDescription?.Trim();
                                 item.ean = item.sku;
                                 item.itemStatus = productStatuses.FirstOrDefault(status => status.ProductStatusCd == prod.ProductStatus)?.ProductStatusDescription;
                                 item.brand = brandName;
@@ -376,17 +376,17 @@ namespace ExportAperion
                                 // if zero then no coupon, if not zero then the digits is the upc of the item to scan to get the coupon
                                 if (!string.IsNullOrWhiteSpace(sset1.CouponUPC))
                                 {
-                                    long clong = long.Parse(sset1.CouponUPC);
-                                    item.rsrvTxt5 = string.Format("{0:g0}", clong);
+                                    long couponNumber = long.Parse(sset1.CouponUPC);
+                                    item.rsrvTxt5 = string.Format("{0:g0}", couponNumber);
                                     links.Add(sset1.CouponUPC);
 
                                     // one more level of link code
                                     string link = sset1.CouponUPC;
                                     while (true)
                                     {
-                                        var linkaebsat = db.Register4680.Get(link, Settings.Shared.StoreNumber);
-                                        if (linkaebsat == null || linkaebsat.LinkCode == null || linkaebsat.LinkCode == 0) break;
-                                        var linkString = StringUtils.ExpandUpc($"{linkaebsat.LinkCode}");
+                                        var linkRegister4680 = db.Register4680.Get(link, Settings.Shared.StoreNumber);
+                                        if (linkRegister4680 == null || linkRegister4680.LinkCode == null || linkRegister4680.LinkCode == 0) break;
+                                        var linkString = StringUtils.ExpandUpc($"{linkRegister4680.LinkCode}");
                                         if (links.Contains(linkString)) break;
 
                                         links.Add(linkString);
@@ -396,7 +396,7 @@ namespace ExportAperion
                                 item.rsrvDec1 = pricec?.DealPrice;
                                 if (int.TryParse(pricec?.MultiPriceGroup, out int mpg1) && mpg1 > 0) item.rsrvInt1 = mpg1;
 
-                                var mpci = db.PosQueueItem.GetMostRecent(uu);
+                                var mpci = db.PosQueueItem.GetMostRecent(upc);
                                 if (mpci?.batchid > 0)
                                 {
                                     var pbh = db.ProductBatchHeader.Get(mpci.batchid.Value);
@@ -417,33 +417,33 @@ namespace ExportAperion
 
                                 body.items.Add(item);
 
-                                foreach (var ll in links)
+                                foreach (var linkUpc in links)
                                 {
-                                    if (!long.TryParse(ll, out long llong))
+                                    if (!long.TryParse(linkUpc, out long linkNumber))
                                     {
-                                        Log.Error("Invalid link {li}, parent upc {upc}", ll, uu);
+                                        Log.Error("Invalid link {li}, parent upc {upc}", linkUpc, upc);
                                         continue;
                                     }
-                                    var linkitem = new AperionItem() { sku = string.Format("{0:g0}", llong) };
+                                    var linkitem = new AperionItem() { sku = string.Format("{0:g0}", linkNumber) };
                                     linkitem.rsrvTxt6 = "COUPON";
-                                    var prod1 = db.Product.Get(ll);
-                                    var brand2 = db.Brand.Get(prod1.BrandId.Value);
-                                    var pricec1 = db.ProductPrice.Get(ll, "C", Settings.Shared.StoreNumber);
-                                    var aebsat1 = db.Register4680.Get(ll, Settings.Shared.StoreNumber);
-                                    var sset11 = db.ProductStore.Get(ll, Settings.Shared.StoreNumber);
-                                    linkitem.itemName = prod1.BrandItemDescription;
-                                    linkitem.brand = brand2.BrandName;
-                                    linkitem.rsrvTxt1 = pricec1.PriceMethod;
-                                    linkitem.price1 = pricec1?.Price;
-                                    linkitem.price1Description = string.Format("{0:g0}", pricec1?.DealQty);
-                                    linkitem.rsrvInt1 = Convert.ToInt32(pricec1.DealPrice * 100);
-                                    linkitem.rsrvInt2 = aebsat1.LinkCode == null ? (int?)null : (int)aebsat1.LinkCode;
-                                    linkitem.rsrvInt3 = Convert.ToInt32(aebsat1.UserData1);
-                                    linkitem.rsrvInt4 = Convert.ToInt32(aebsat1.UserData2);
-                                    if (aebsat1.WeightPriceRequired) linkitem.rsrvTxt2 = "WEIGHT CHECK";
-                                    if (aebsat1.User4) linkitem.rsrvTxt3 = "CPN LB LIMIT";
-                                    if (aebsat1.User3) linkitem.rsrvTxt4 = "BIG CPN LIMIT";
-                                    if (sset11.TaxD) linkitem.rsrvTxt5 = "MIN BY DEPT";
+                                    var linkProduct = db.Product.Get(linkUpc);
+                                    var linkBrand = db.Brand.Get(linkProduct.BrandId.Value);
+                                    var linkPrice = db.ProductPrice.Get(linkUpc, "C", Settings.Shared.StoreNumber);
+                                    var linkRegister4680 = db.Register4680.Get(linkUpc, Settings.Shared.StoreNumber);
+                                    var linkProductStore = db.ProductStore.Get(linkUpc, Settings.Shared.StoreNumber);
+                                    linkitem.itemName = linkProduct.BrandItemDescription;
+                                    linkitem.brand = linkBrand.BrandName;
+                                    linkitem.rsrvTxt1 = linkPrice.PriceMethod;
+                                    linkitem.price1 = linkPrice?.Price;
+                                    linkitem.price1Description = string.Format("{0:g0}", linkPrice?.DealQty);
+                                    linkitem.rsrvInt1 = Convert.ToInt32(linkPrice.DealPrice * 100);
+                                    linkitem.rsrvInt2 = linkRegister4680.LinkCode == null ? (int?)null : (int)linkRegister4680.LinkCode;
+                                    linkitem.rsrvInt3 = Convert.ToInt32(linkRegister4680.UserData1);
+                                    linkitem.rsrvInt4 = Convert.ToInt32(linkRegister4680.UserData2);
+                                    if (linkRegister4680.WeightPriceRequired) linkitem.rsrvTxt2 = "WEIGHT CHECK";
+                                    if (linkRegister4680.User4) linkitem.rsrvTxt3 = "CPN LB LIMIT";
+                                    if (linkRegister4680.User3) linkitem.rsrvTxt4 = "BIG CPN LIMIT";
+                                    if (linkProductStore.TaxD) linkitem.rsrvTxt5 = "MIN BY DEPT";
 
                                     body.items.Add(linkitem);
                                 }
@@ -451,7 +451,7 @@ namespace ExportAperion
                         }
                         catch (Exception ue)
                         {
-                            Log.Error(ue, "Error processing {upc}", uu);
+                            Log.Error(ue, "Error processing {upc}", upc);
                         }
                     }
 
