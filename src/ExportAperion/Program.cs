@@ -341,7 +341,6 @@ namespace ExportAperion
                                 }
 
                                 var register4680 = db.Register4680.Get(upc, Settings.Shared.StoreNumber);
-                                var sset1 = db.ProductStore.Get(upc, Settings.Shared.StoreNumber);
 
                                 var psign = db.ProductSign.Get(upc);
                                 var psupp = db.SupplierProduct.GetPrimary(upc, Settings.Shared.StoreNumber);
@@ -368,20 +367,20 @@ namespace ExportAperion
                                 item.supplierName = supp?.SupplierName;
                                 item.supplierCode = psupp.SupplierSku;
                                 if (supp.IsDsd != null && supp.IsDsd == true) item.rsrvTxt1 = "DSD";
-                                if (sset1.WIC == true) item.rsrvTxt2 = "WIC";
+                                if (productStore.WIC == true) item.rsrvTxt2 = "WIC";
                                 item.price1 = pricec?.Price;
                                 item.price1Description = string.Format("{0:g0}", pricec?.DealQty);
                                 item.rsrvTxt3 = pricec.PriceMethod;
                                 // LINKCODE from 4680
                                 // if zero then no coupon, if not zero then the digits is the upc of the item to scan to get the coupon
-                                if (!string.IsNullOrWhiteSpace(sset1.CouponUPC))
+                                if (!string.IsNullOrWhiteSpace(productStore.CouponUPC))
                                 {
-                                    long couponNumber = long.Parse(sset1.CouponUPC);
+                                    long couponNumber = long.Parse(productStore.CouponUPC);
                                     item.rsrvTxt5 = string.Format("{0:g0}", couponNumber);
-                                    links.Add(sset1.CouponUPC);
+                                    links.Add(productStore.CouponUPC);
 
                                     // one more level of link code
-                                    string link = sset1.CouponUPC;
+                                    string link = productStore.CouponUPC;
                                     while (true)
                                     {
                                         var linkRegister4680 = db.Register4680.Get(link, Settings.Shared.StoreNumber);
