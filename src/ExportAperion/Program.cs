@@ -180,7 +180,7 @@ namespace ExportAperion
                     }
                     else if (jq.StringData1 == "Load")
                     {
-                        upcs = db.Cn.Query<string>("select upc from ProductStore  order by upc").ToList(); ;
+                        upcs = db.Cn.Query<string>("select upc from ProductStore order by upc").ToList();
                     }
                     else if (jq.StringData1 == "TempGroup")
                     {
@@ -366,7 +366,7 @@ namespace ExportAperion
                                 item.packSize = psupp?.PackageSize == null ? (int?)null : (int)psupp.PackageSize;
                                 item.supplierName = supp?.SupplierName;
                                 item.supplierCode = psupp.SupplierSku;
-                                if (supp.IsDsd != null && supp.IsDsd == true) item.rsrvTxt1 = "DSD";
+                                if (supp.IsDsd == true) item.rsrvTxt1 = "DSD";
                                 if (productStore.WIC == true) item.rsrvTxt2 = "WIC";
                                 item.price1 = pricec?.Price;
                                 item.price1Description = string.Format("{0:g0}", pricec?.DealQty);
@@ -595,7 +595,7 @@ namespace ExportAperion
                 }
                 lastRun = DateTime.Now;
 
-                System.GC.Collect(2, GCCollectionMode.Default);
+                System.GC.Collect(GC.MaxGeneration, GCCollectionMode.Default);
             }
         }
 
