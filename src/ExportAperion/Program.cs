@@ -496,12 +496,9 @@ namespace ExportAperion
                             else
                             {
                                 Log.Error("{statusCode}-{statusDescr}: {content}", (int)response.StatusCode, response.StatusCode, json);
-                                if (response.StatusCode == HttpStatusCode.NotFound)
-                                {
-                                    // invalid store code ... we won't be able to send to this store.
-                                    return false;
-                                }
-                                return false; // the batch was not taken, the job is retried next time
+                                // 404: invalid store code ... we won't be able to send to this store.
+                                // any other failure: the batch was not taken, the job is retried next time
+                                return false;
                             }
                         }
                     }
